@@ -1,0 +1,11 @@
+namespace SolvaTro.Core
+{
+    public enum ProgressPhase
+    {
+        Hashing,
+        Copying,
+        Downloading,
+        Applying,
+        SelfUpdate,
+    }
+}
