@@ -225,9 +225,9 @@ namespace SolvaTro
         static async Task<int?> HandleSelfUpdateAsync(LauncherEngine engine, LaunchArgs a, LauncherPaths paths, CancellationToken ct)
         {
             var need = engine.SelfUpdateNeed;
-            // A Need value other than No means the channel offers a launcher this process should
+            // A Need value other than None means the channel offers a launcher this process should
             // move to.
-            if (need == SelfUpdater.Need.No) return null;
+            if (need == SelfUpdater.Need.None) return null;
             var offered = engine.AvailableLauncher?.Version ?? "?";
             Out("SELFUPDATE need=" + need + " current=" + AppInfo.Version + " available=" + offered);
 

@@ -39,7 +39,7 @@ namespace SolvaTro {
             try { args = LaunchArgs.Parse(argv); }
             catch (LauncherException e) {
                 if (_headless) { Headless.Out("ERROR USAGE " + e.Message); return 2; }
-                MessageBox.Show(e.Message, "Counter Tactical Strike", MessageBoxButton.OK, MessageBoxImage.Error);
+                ShowMessage(e.Message, true);
                 return 2;
             }
             if (args.SelfTest) return SelfTest.Run();
@@ -73,7 +73,7 @@ namespace SolvaTro {
             }
 
             if (!AcquireMutex(mutexName, args.WaitForMutex ? 15000 : 0)) {
-                if (args.Uninstall) { MessageBox.Show(L.S("close_launcher_first"), "Counter Tactical Strike", MessageBoxButton.OK, MessageBoxImage.Information); return 3; }
+                if (args.Uninstall) { ShowMessage(L.S("close_launcher_first"), false); return 3; }
                 Log.Info("another instance is running; asking it to come to the front" + (args.AutoUpdate ? " and to refresh + update" : ""));
                 if (args.AutoUpdate) SignalEvent(activateName + ".update"); // before the raise, so the window already sees the request when it looks
                 SignalEvent(activateName);
@@ -95,6 +95,11 @@ namespace SolvaTro {
                 return RunGui(args, paths, settings, setupMode);
             }
             finally { ReleaseMutex(); }
+        }
+
+        /// <summary>Kept out of Main: Mono compiles a whole method at once, and a WPF type in Main would stop --headless and --selftest from starting without WPF.</summary>
+        private static void ShowMessage(string text, bool error) {
+            MessageBox.Show(text, "Counter Tactical Strike", MessageBoxButton.OK, error ? MessageBoxImage.Error : MessageBoxImage.Information);
         }
 
         private static void SignalEvent(string name) {

@@ -528,7 +528,7 @@ namespace SolvaTro.Core
 
         /// <summary>Online: fresh signed feed; offline: last good signed cache. Never moves State.</summary>
         public Task<List<NewsItem>> LoadNewsAsync(CancellationToken ct)
-            => NewsFeed.LoadAsync(Client, Paths, online: Channel != null, ct);
+            => NewsFeed.LoadAsync(Client, _keys, Paths, online: Channel != null, ct);
 
         /// <summary>Re-hash reuse-entry files before anything is copied from staging or
         /// changed: a corrupt staging object must be discarded (and downloaded again) rather

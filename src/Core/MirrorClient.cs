@@ -171,9 +171,9 @@ namespace SolvaTro.Core
         /// Small-object fetch with mirror fallback. Returns the full body, capped at <paramref name="maxBytes"/>.
         /// </summary>
         public async Task<byte[]> GetSmallAsync(
-            string relPath, bool noCache, long maxBytes, CancellationToken ct,
-            Func<byte[], string> validate = null,
-            ErrorCode contentRejectedCode = ErrorCode.Network, string contentRejectedKey = "err_network")
+            string relPath, bool secure, long maxBytes, CancellationToken ct,
+            Func<byte[], string> acceptBody = null,
+            ErrorCode badContentCode = ErrorCode.Network, string badContentTextKey = "err_network")
         {
             var errors = new List<string>();
             int rejected = 0;
@@ -184,7 +184,7 @@ namespace SolvaTro.Core
                 ct.ThrowIfCancellationRequested();
                 try
                 {
-                    using (var resp = await SendAsync(m, relPath, noCache, ct).ConfigureAwait(false))
+                    using (var resp = await SendAsync(m, relPath, secure, ct).ConfigureAwait(false))
                     {
                         if (!resp.IsSuccessStatusCode)
                         {
@@ -209,7 +209,7 @@ namespace SolvaTro.Core
                             continue;
                         }
                         var body = await ReadAllLimitedAsync(resp, maxBytes, ct).ConfigureAwait(false);
-                        var bad = validate == null ? null : validate(body);
+                        var bad = acceptBody == null ? null : acceptBody(body);
                         // A body that fails validation neither benches the mirror nor clears its
                         // down time, so a mirror serving stale content keeps its place in the
                         // order.
@@ -239,7 +239,7 @@ namespace SolvaTro.Core
             //! "mirrors answered but gave us no usable bytes" is a manifest /
             //! channel problem, not a network one.
             if (rejected > 0)
-                throw new LauncherException(contentRejectedCode, contentRejectedKey,
+                throw new LauncherException(badContentCode, badContentTextKey,
                     "no mirror returned acceptable " + relPath + ": " + string.Join(" | ", errors));
             throw new LauncherException(ErrorCode.Network, "err_network",
                 "all mirrors failed for " + relPath + ": " + string.Join(" | ", errors));
@@ -444,7 +444,7 @@ namespace SolvaTro.Core
 
         //! The only hosts a channel may route transfers through: this domain
         //! and its subdomains, nothing else.
-        public const string MirrorDomain = "launcher-mirror.example";
+        public const string MirrorDomain = "pelleno.online";
         public static bool IsAllowedChannelMirror(string url)
         {
             //! matched on the parsed URI, not the raw string: explicit ports,
@@ -456,7 +456,7 @@ namespace SolvaTro.Core
             if (u.Scheme != Uri.UriSchemeHttps || !u.IsDefaultPort ||
                 !string.IsNullOrEmpty(u.UserInfo)) return false;
             var h = u.Host.ToLowerInvariant();
-            // The dot prefix stops lookalikes such as "evillauncher-mirror.example" from matching
+            // The dot prefix stops lookalikes such as "evilpelleno.online" from matching
             // the suffix.
             return h == MirrorDomain
                 || h.EndsWith("." + MirrorDomain, StringComparison.Ordinal);
