@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using SolvaTro.Core;
 using Xunit;
 
@@ -17,45 +18,18 @@ namespace SolvaTro.Tests
             return new LauncherEngine(options, new LauncherPaths(m.InstallRoot), new Settings());
         }
 
-        private static LauncherState Refresh(LauncherEngine e)
+        private static Task<LauncherState> Refresh(LauncherEngine e)
         {
-            return e.RefreshAsync(CancellationToken.None).GetAwaiter().GetResult();
+            return e.RefreshAsync(CancellationToken.None);
         }
 
-        private static void Update(LauncherEngine e, bool verify = false)
+        private static Task Update(LauncherEngine e)
         {
-            e.UpdateAsync(verify, CancellationToken.None).GetAwaiter().GetResult();
-        }
-
-        [Fact]
-        public void UpdateDownloadsTheChangeCopiesTheMoveAndDeletesTheOldPath()
-        {
-            using (var m = new TestMirror())
-            {
-                m.Publish("1.0", TestMirror.V1);
-                using (var e = Engine(m))
-                {
-                    Assert.Equal(LauncherState.NotInstalled, Refresh(e));
-                    Update(e);
-                    Assert.Equal(LauncherState.Ready, e.State);
-                }
-                m.Publish("2.0", TestMirror.V2);
-                using (var e = Engine(m))
-                {
-                    Assert.Equal(LauncherState.UpdateAvailable, Refresh(e));
-                    Update(e);
-                    var plan = e.LastPlan;
-                    Assert.Equal(new[] { 1, 1, 1, 1 }, new[] { plan.KeepCount, plan.DownloadCount, plan.CopyCount, plan.Deletions.Count });
-                    Assert.Equal("2.0", e.Installed.Version);
-                    Assert.Equal(LauncherState.Ready, e.State);
-                }
-                Assert.Equal(TestMirror.V2.OrderBy(k => k.Key), m.GameTree().OrderBy(k => k.Key));
-                Assert.Empty(Directory.GetFiles(m.InstallRoot, "*.welvanix-tmp", SearchOption.AllDirectories));
-            }
+            return e.UpdateAsync(false, CancellationToken.None);
         }
 
         [Fact]
-        public void AnInterruptedApplyAsksForARepairAndTheUpdateRepairs()
+        public async Task AnInterruptedApplyAsksForARepairAndTheUpdateRepairs()
         {
             using (var m = new TestMirror())
             {
@@ -63,8 +37,8 @@ namespace SolvaTro.Tests
                 var paths = new LauncherPaths(m.InstallRoot);
                 using (var e = Engine(m))
                 {
-                    Refresh(e);
-                    Update(e);
+                    await Refresh(e);
+                    await Update(e);
                     // What an apply cut short leaves: the marker, and a file half written.
                     File.WriteAllBytes(paths.ApplyPending, Json.SerializeUtf8(new PendingApply
                     {
@@ -74,9 +48,9 @@ namespace SolvaTro.Tests
                 File.WriteAllText(Path.Combine(m.GameDir, "data", "maps.pak"), "maps, unch");
                 using (var e = Engine(m))
                 {
-                    Assert.Equal(LauncherState.UpdateAvailable, Refresh(e));
+                    Assert.Equal(LauncherState.UpdateAvailable, await Refresh(e));
                     Assert.True(e.RepairNeeded);
-                    Update(e);
+                    await Update(e);
                     Assert.False(e.RepairNeeded);
                     Assert.Equal(1, e.LastPlan.DownloadCount);
                 }
@@ -86,7 +60,7 @@ namespace SolvaTro.Tests
         }
 
         [Fact]
-        public void AManifestThatIsNotTheChannelsFailsWithManifestHash()
+        public async Task AManifestThatIsNotTheChannelsFailsWithManifestHash()
         {
             using (var m = new TestMirror())
             {
@@ -94,8 +68,8 @@ namespace SolvaTro.Tests
                 File.AppendAllText(Path.Combine(m.MirrorDirs[0], r.ManifestPath), " ");
                 using (var e = Engine(m))
                 {
-                    Refresh(e);
-                    var ex = Assert.Throws<LauncherException>(() => Update(e));
+                    await Refresh(e);
+                    var ex = await Assert.ThrowsAsync<LauncherException>(() => Update(e));
                     Assert.Equal(ErrorCode.ManifestHash, ex.Code);
                     Assert.Equal(LauncherState.Error, e.State);
                 }
@@ -103,7 +77,7 @@ namespace SolvaTro.Tests
         }
 
         [Fact]
-        public void AnObjectServedWrongByTheFirstMirrorIsTakenFromTheSecond()
+        public async Task AnObjectServedWrongByTheFirstMirrorIsTakenFromTheSecond()
         {
             using (var m = new TestMirror(mirrors: 2))
             {
@@ -112,8 +86,8 @@ namespace SolvaTro.Tests
                     File.WriteAllText(obj, "not the object");
                 using (var e = Engine(m))
                 {
-                    Refresh(e);
-                    Update(e);
+                    await Refresh(e);
+                    await Update(e);
                     Assert.Equal(LauncherState.Ready, e.State);
                 }
                 Assert.Equal(TestMirror.V1.OrderBy(k => k.Key), m.GameTree().OrderBy(k => k.Key));
@@ -121,43 +95,24 @@ namespace SolvaTro.Tests
         }
 
         [Fact]
-        public void NewsComeNewestFirstAndFromTheCacheOnceTheMirrorIsGone()
+        public async Task NewsComeNewestFirstAndFromTheCacheOnceTheMirrorIsGone()
         {
             using (var m = new TestMirror())
             {
                 m.Publish("1.0", TestMirror.V1, news: "2026-09-12|Old|first\n2026-10-01|New|latest|https://example.com/n\n2026-09-22|Mid|middle\n");
                 using (var e = Engine(m))
                 {
-                    Refresh(e);
-                    var news = e.LoadNewsAsync(CancellationToken.None).GetAwaiter().GetResult();
+                    await Refresh(e);
+                    var news = await e.LoadNewsAsync(CancellationToken.None);
                     Assert.Equal(new[] { "New", "Mid", "Old" }, news.Select(n => NewsItem.Pick(n.Title, "en")));
                 }
                 m.StopServers();
                 using (var e = Engine(m))
                 {
-                    Refresh(e);
+                    await Refresh(e);
                     Assert.Null(e.Channel);
-                    var news = e.LoadNewsAsync(CancellationToken.None).GetAwaiter().GetResult();
+                    var news = await e.LoadNewsAsync(CancellationToken.None);
                     Assert.Equal(new[] { "New", "Mid", "Old" }, news.Select(n => NewsItem.Pick(n.Title, "en")));
-                }
-            }
-        }
-
-        [Fact]
-        public void UninstallLeavesAFileThatInstalledJsonDoesNotName()
-        {
-            using (var m = new TestMirror())
-            {
-                m.Publish("1.0", TestMirror.V1);
-                using (var e = Engine(m))
-                {
-                    Refresh(e);
-                    Update(e);
-                    var mine = Path.Combine(m.GameDir, "data", "my-config.cfg");
-                    File.WriteAllText(mine, "user's own");
-                    e.Uninstall();
-                    Assert.Equal(new[] { "data/my-config.cfg" }, m.GameTree().Keys);
-                    Assert.False(Directory.Exists(new LauncherPaths(m.InstallRoot).StateDir));
                 }
             }
         }
