@@ -309,8 +309,9 @@ namespace SolvaTro
                 RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8,
                 StandardErrorEncoding = Encoding.UTF8,
+                // No WorkingDirectory: the child runs in this process's, so the relative paths in
+                // the repeated argv (--trust-key, --install-root) name the same files.
                 CreateNoWindow = true,
-                WorkingDirectory = Path.GetDirectoryName(exe)
             };
             Log.Info("headless relaunch: \"" + exe + "\" " + psi.Arguments);
             using (var p = Process.Start(psi))

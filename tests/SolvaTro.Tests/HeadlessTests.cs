@@ -23,6 +23,8 @@ namespace SolvaTro.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
+                // As in the README: run from the repository root, naming the key by a relative path.
+                WorkingDirectory = SignatureTests.RepoRoot(),
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["HOME"] = Directory.CreateDirectory(Path.Combine(m.Root, "home")).FullName;
@@ -41,7 +43,7 @@ namespace SolvaTro.Tests
         /// <summary>A headless job against the test's mirrors, trusting the stub's key.</summary>
         private static (int Code, List<string> Lines) Job(TestMirror m, string command, bool portable = true, string exe = null)
         {
-            var args = new List<string> { "--headless", command, "--install-root", m.InstallRoot, "--cdn", m.Cdn, "--trust-key", SignatureTests.TestKeyPem };
+            var args = new List<string> { "--headless", command, "--install-root", m.InstallRoot, "--cdn", m.Cdn, "--trust-key", "stubs/mirror/test-key.pem" };
             if (portable) args.Add("--portable");
             return Run(m, exe ?? BuiltExe, args.ToArray());
         }
