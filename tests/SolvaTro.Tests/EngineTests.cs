@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -56,6 +58,43 @@ namespace SolvaTro.Tests
                 }
                 Assert.False(File.Exists(paths.ApplyPending));
                 Assert.Equal(TestMirror.V1.OrderBy(k => k.Key), m.GameTree().OrderBy(k => k.Key));
+
+                // An unreadable installed.json is suspect too: repair, not a fresh install.
+                File.WriteAllText(paths.InstalledJson, "{\"schema\":1,");
+                using (var e = Engine(m))
+                {
+                    Assert.Equal(LauncherState.UpdateAvailable, await Refresh(e));
+                    Assert.True(e.RepairNeeded);
+                    await Update(e);
+                    Assert.Equal(LauncherState.Ready, e.State);
+                    Assert.Equal(0, e.LastPlan.DownloadCount);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task AnUpdateNeverDeletesThroughALinkedFolder()
+        {
+            using (var m = new TestMirror())
+            {
+                m.Publish("1.0", TestMirror.V1);
+                using (var e = Engine(m))
+                {
+                    await Refresh(e);
+                    await Update(e);
+                }
+                // data/ now lives elsewhere, with a link in its place; v2 drops data/sounds.pak.
+                var elsewhere = Path.Combine(m.Root, "elsewhere");
+                Directory.Move(Path.Combine(m.GameDir, "data"), elsewhere);
+                Process.Start("ln", "-s " + elsewhere + " " + Path.Combine(m.GameDir, "data")).WaitForExit();
+                m.Publish("2.0", TestMirror.V2);
+                using (var e = Engine(m))
+                {
+                    await Refresh(e);
+                    var ex = await Assert.ThrowsAsync<LauncherException>(() => Update(e));
+                    Assert.Equal(ErrorCode.UnsafePath, ex.Code);
+                }
+                Assert.True(File.Exists(Path.Combine(elsewhere, "sounds.pak")));
             }
         }
 
@@ -82,8 +121,10 @@ namespace SolvaTro.Tests
             using (var m = new TestMirror(mirrors: 2))
             {
                 m.Publish("1.0", TestMirror.V1);
+                // Well-formed gzip, but of other bytes: only the size and sha256 checks can tell.
                 foreach (var obj in Directory.GetFiles(Path.Combine(m.MirrorDirs[0], "objects")))
-                    File.WriteAllText(obj, "not the object");
+                    using (var gz = new GZipStream(File.Create(obj), CompressionMode.Compress))
+                        gz.Write(new byte[] { 1, 2, 3 }, 0, 3);
                 using (var e = Engine(m))
                 {
                     await Refresh(e);
