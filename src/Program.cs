@@ -97,9 +97,9 @@ namespace SolvaTro {
             finally { ReleaseMutex(); }
         }
 
-        /// <summary>Kept out of Main: Mono compiles a whole method at once, and a WPF type in Main would stop --headless and --selftest from starting without WPF.</summary>
-        private static void ShowMessage(string text, bool error) {
-            MessageBox.Show(text, "Counter Tactical Strike", MessageBoxButton.OK, error ? MessageBoxImage.Error : MessageBoxImage.Information);
+        /// <summary>Kept out of Main and Crash: Mono compiles a whole method at once, and a WPF type there would stop --headless and --selftest from starting, or from reporting a crash, without WPF.</summary>
+        private static void ShowMessage(string text, bool error, string caption = "Counter Tactical Strike") {
+            MessageBox.Show(text, caption, MessageBoxButton.OK, error ? MessageBoxImage.Error : MessageBoxImage.Information);
         }
 
         private static void SignalEvent(string name) {
@@ -218,7 +218,7 @@ namespace SolvaTro {
             if (Interlocked.Exchange(ref _crashing, 1) == 1) return;
             Log.Error("UNHANDLED (" + source + ")", e);
             if (_headless) { Headless.Out("ERROR INTERNAL " + (e?.GetType().Name ?? "?") + ": " + (e?.Message ?? "?")); return; }
-            try { MessageBox.Show(L.F("crash_text", Log.FilePath ?? "launcher.log"), L.S("crash_title"), MessageBoxButton.OK, MessageBoxImage.Error); }
+            try { ShowMessage(L.F("crash_text", Log.FilePath ?? "launcher.log"), true, L.S("crash_title")); }
             catch (Exception dialogError) { Log.Error("could not show the crash dialog", dialogError); }
         }
     }

@@ -36,18 +36,7 @@ namespace SolvaTro.Core
                     Eta = SpeedMeter.Eta(total - done, bps), ItemsDone = items, ItemsTotal = plan.Changed.Count });
             }
 
-            foreach (var f in plan.Changed)
-            {
-                string dest = PathSafety.ResolveUnder(gameDir, f.Path);
-                // Checked before the folders are created, so nothing is ever created through a link.
-                guard.CheckParents(dest);
-                Directory.CreateDirectory(Path.GetDirectoryName(dest));
-                // Staged objects are copied, not moved: two paths may share one object.
-                CopyInto(paths.StagedObject(f.Sha256), dest, n => { done += n; Report(false); });
-                items++;
-            }
-            Report(true);
-
+            // Deletions first: a path may turn from a file into a folder, or back.
             int deleted = 0;
             foreach (string rel in plan.Deletions)
             {
@@ -69,6 +58,18 @@ namespace SolvaTro.Core
                 deleted++;
                 FileUtil.RemoveEmptyDirsUpTo(Path.GetDirectoryName(p), gameDir);
             }
+
+            foreach (var f in plan.Changed)
+            {
+                string dest = PathSafety.ResolveUnder(gameDir, f.Path);
+                // Checked before the folders are created, so nothing is ever created through a link.
+                guard.CheckParents(dest);
+                Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                // Staged objects are copied, not moved: two paths may share one object.
+                CopyInto(paths.StagedObject(f.Sha256), dest, n => { done += n; Report(false); });
+                items++;
+            }
+            Report(true);
 
             var m = plan.Manifest;
             var state = new InstalledState

@@ -26,7 +26,6 @@ namespace SolvaTro.Core
 
         public bool ContainsKey(string key) { return _values.ContainsKey(key); }
         public IEnumerable<string> Keys { get { return _order; } }
-        public int Count { get { return _order.Count; } }
 
         public string GetString(string key) { return Required<string>(key, "a string"); }
         public string GetStringOrNull(string key) { return Optional<string>(key, "a string"); }

@@ -30,6 +30,9 @@ namespace SolvaTro.Core
         /// </summary>
         public void AddFromFile(string pemPath)
         {
+            string keyId = Path.GetFileNameWithoutExtension(pemPath);
+            if (_keys.ContainsKey(keyId))
+                throw new LauncherException(ErrorCode.Usage, "err_internal", pemPath + ": the key id '" + keyId + "' is already trusted, and --trust-key may only add keys");
             string text = File.ReadAllText(pemPath);
             RSAParameters p;
             try
@@ -42,8 +45,8 @@ namespace SolvaTro.Core
             }
             var rsa = new RSACryptoServiceProvider();
             rsa.ImportParameters(p);
-            Add(Path.GetFileNameWithoutExtension(pemPath), rsa);
-            Log.Info("trust key '" + Path.GetFileNameWithoutExtension(pemPath) + "' added from " + pemPath);
+            Add(keyId, rsa);
+            Log.Info("trust key '" + keyId + "' added from " + pemPath);
         }
 
         /// <summary>The key for an envelope's key id, or null when it is not trusted.</summary>

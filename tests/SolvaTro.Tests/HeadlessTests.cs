@@ -113,6 +113,18 @@ namespace SolvaTro.Tests
                 Assert.Contains(" delete=1 files=3 mode=update", plan);
                 Assert.Equal("DONE update version=2.0 build=b2.0 files=3 state=Ready", r.Lines.Last());
                 AssertTree(TestMirror.V2, m);
+
+                // A file becomes a folder (audio/sounds.pak) and a folder becomes a file (data).
+                var v3 = new Dictionary<string, string>
+                {
+                    ["Game.exe"] = "game v2",
+                    ["data"] = "data, now a file",
+                    ["audio/sounds.pak/hd.pak"] = "sounds, now in a folder",
+                };
+                m.Publish("3.0", v3);
+                r = Job(m, "update");
+                Assert.Equal("DONE update version=3.0 build=b3.0 files=3 state=Ready", r.Lines.Last());
+                AssertTree(v3, m);
             }
         }
 

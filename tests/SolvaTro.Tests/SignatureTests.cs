@@ -38,6 +38,15 @@ namespace SolvaTro.Tests
             Assert.Equal(ErrorCode.ChannelSignature, e.Code);
             // Without the added key the same envelope is from an unknown signer.
             Assert.Throws<LauncherException>(() => ChannelSignature.Open(envelope, TrustedKeySet.Compiled()));
+
+            // A key file may not replace a compiled key by its name.
+            var k1 = Path.Combine(Path.GetTempPath(), "solvatro-" + Path.GetRandomFileName(), "k1.pem");
+            Directory.CreateDirectory(Path.GetDirectoryName(k1));
+            File.Copy(TestKeyPem, k1);
+            e = Assert.Throws<LauncherException>(() => keys.AddFromFile(k1));
+            Assert.Equal(ErrorCode.Usage, e.Code);
+            Assert.Contains(k1, e.Message);
+            Directory.Delete(Path.GetDirectoryName(k1), true);
         }
     }
 }
