@@ -120,11 +120,10 @@ namespace SolvaTro
                         break;
                     case "--install-root":
                         {
-                            string v = next();
-                            // Raw keeps the value as given, while the override holds the absolute
-                            // path.
-                            a.Options.InstallRootOverride = Path.GetFullPath(v);
-                            a.Raw.Add(s); a.Raw.Add(v);
+                            // The root is made absolute here, so a relaunch from another
+                            // working directory still uses the same install.
+                            a.Options.InstallRootOverride = Path.GetFullPath(next());
+                            a.Raw.Add(s); a.Raw.Add(a.Options.InstallRootOverride);
                         }
                         break;
                     default:

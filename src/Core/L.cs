@@ -111,11 +111,11 @@ namespace SolvaTro.Core
             // has fixed the unit.
             string Num(double v)
             {
-                // Whole numbers are floored, not rounded, so progress never shows as complete
-                // early: 9.97 shows "10.0" only below 10, while 99.9 shows "99".
+                // Numbers are floored, not rounded, so progress never shows as complete early:
+                // 9.97 shows "9.9", while 99.9 shows "99".
                 string s = (u == 0 || v >= 10d)
                     ? Math.Floor(v).ToString("0", CultureInfo.InvariantCulture)
-                    : v.ToString("0.0", CultureInfo.InvariantCulture);
+                    : (Math.Floor(v * 10d) / 10d).ToString("0.0", CultureInfo.InvariantCulture);
                 return Lang == "ru" ? s.Replace('.', ',') : s;
             }
 

@@ -42,7 +42,7 @@ namespace SolvaTro.UI
         ///</summary>
         private volatile TransferProgress? _lastProgress;
         // Post() coalesces refresh requests onto the dispatcher; Refresh/Render must stay dispatcher-only.
-        private bool _refreshQueued;
+        private int _refreshQueued;
         private bool _isFirstRun;
         private string? _firstRunFolder;
         private string? _firstRunError;
@@ -289,12 +289,11 @@ namespace SolvaTro.UI
             // Bursts of progress and state events from worker threads collapse into one queued
             // dispatcher call. The flag is reset inside the callback before Refresh, so an event
             // that arrives during Refresh queues a new pass instead of being lost.
-            if (_refreshQueued)
+            if (Interlocked.Exchange(ref _refreshQueued, 1) == 1)
                 return;
-            _refreshQueued = true;
             _ui.BeginInvoke((Action)(() =>
             {
-                _refreshQueued = false;
+                Interlocked.Exchange(ref _refreshQueued, 0);
                 Refresh();
             }));
         }
@@ -566,6 +565,7 @@ namespace SolvaTro.UI
 
         private async Task RefreshAndContinueAsync(bool initial)
         {
+            _lastOpWasUpdate = false;
             await _engine.RefreshAsync(CancellationToken.None);
             _ = LoadNewsAsync();
             SelfUpdater.Need need = _engine.SelfUpdateNeed;
@@ -727,9 +727,9 @@ namespace SolvaTro.UI
                             await ChooseGameDirAsync();
                             break;
                         }
-                        // _lastOpWasUpdate is captured before the refresh, which may change the
-                        // state. A retry after a failed update goes on to update; a retry after a
-                        // failed refresh only refreshes.
+                        // _lastOpWasUpdate is captured before the refresh, which clears it and may
+                        // change the state. A retry after a failed update goes on to update; a
+                        // retry after a failed refresh only refreshes.
                         bool wasUpdate = _lastOpWasUpdate;
                         await RefreshAndContinueAsync(initial: false);
                         // Retrying after a failed update continues the update, not just the refresh.
