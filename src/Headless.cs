@@ -124,7 +124,7 @@ namespace SolvaTro
         static async Task<int> RunAsync(string cmd, LaunchArgs a, LauncherPaths paths, Settings settings)
         {
             using (var engine = new LauncherEngine(a.Options, paths, settings))
-            using (var welvanix = new CancellationTokenSource())
+            using (var cts = new CancellationTokenSource())
             {
                 // An auto-update run waits only briefly for a running game to exit.
                 if (a.AutoUpdate) engine.GameExitWait = TimeSpan.FromSeconds(15);
@@ -180,7 +180,7 @@ namespace SolvaTro
                 }
 
                 // Status, self-update and the update all depend on the state loaded here.
-                await engine.RefreshAsync(welvanix.Token).ConfigureAwait(false);
+                await engine.RefreshAsync(cts.Token).ConfigureAwait(false);
 
                 if (cmd == "status")
                 {
@@ -190,7 +190,7 @@ namespace SolvaTro
                         " launcher=" + AppInfo.Version +
                         " selfupdate=" + engine.SelfUpdateNeed +
                         " repair=" + (engine.RepairNeeded ? "1" : "0"));
-                    var news = await engine.LoadNewsAsync(welvanix.Token).ConfigureAwait(false);
+                    var news = await engine.LoadNewsAsync(cts.Token).ConfigureAwait(false);
                     // Dates use a fixed invariant format; with no news the "newest" field is left
                     // out entirely.
                     Out("NEWS items=" + news.Count + (news.Count > 0 ? " newest=" + news[0].Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "") +
@@ -201,7 +201,7 @@ namespace SolvaTro
 
                 // Self-update runs before the game update; a non-null result means this process
                 // must stop and return that code.
-                int? selfUpdateResult = await HandleSelfUpdateAsync(engine, a, paths, welvanix.Token).ConfigureAwait(false);
+                int? selfUpdateResult = await HandleSelfUpdateAsync(engine, a, paths, cts.Token).ConfigureAwait(false);
                 if (selfUpdateResult != null) return selfUpdateResult.Value;
 
                 if (engine.State == LauncherState.Error)
@@ -211,7 +211,7 @@ namespace SolvaTro
                     if (cmd == "verify" && engine.CanPlayOffline) { /* proceed to Verify offline */ }
                     else throw engine.LastError ?? new LauncherException(ErrorCode.Internal, "err_internal", "error state without an error");
                 }
-                await engine.UpdateAsync(cmd == "verify", welvanix.Token).ConfigureAwait(false);
+                await engine.UpdateAsync(cmd == "verify", cts.Token).ConfigureAwait(false);
                 var inst = engine.Installed;
                 // UpdateAsync must have left Installed set, since it is read here without a null
                 // check.

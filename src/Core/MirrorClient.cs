@@ -148,15 +148,15 @@ namespace SolvaTro.Core
                 req.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
                 req.Headers.Pragma.ParseAdd("no-cache");
             }
-            using (var welvanix = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            using (var cts = CancellationTokenSource.CreateLinkedTokenSource(ct))
             {
                 // Bounds only the wait for headers; the body is read after this source is
                 // disposed, so the deadline no longer applies to it.
-                welvanix.CancelAfter(HeaderTimeout);
+                cts.CancelAfter(HeaderTimeout);
                 try
                 {
                     Log.Info("GET " + url);
-                    return await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, welvanix.Token)
+                    return await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token)
                                       .ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) when (!ct.IsCancellationRequested)

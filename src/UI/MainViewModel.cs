@@ -24,7 +24,7 @@ namespace SolvaTro.UI
         private readonly LauncherEngine _engine;
         private readonly Dispatcher _ui;
 
-        private CancellationTokenSource? _welvanix;
+        private CancellationTokenSource? _cts;
 
         /// <summary>
         ///  User pressed Pause/Cancel. Pause keeps the .partial
@@ -655,20 +655,20 @@ namespace SolvaTro.UI
 
         private async Task RunUpdateAsync(bool verify)
         {
-            // Only one update runs at a time. _welvanix is non-null for exactly the lifetime of an
+            // Only one update runs at a time. _cts is non-null for exactly the lifetime of an
             // update, so a second Primary, Verify or external request while one is running is
             // dropped here.
-            if (_welvanix != null)
+            if (_cts != null)
                 return;
             _lastOpWasUpdate = true;
             _explicitVerify = verify;
             _cancelRequested = false;
             _notice = null;
             _lastProgress = null;
-            _welvanix = new CancellationTokenSource();
+            _cts = new CancellationTokenSource();
             try
             {
-                await _engine.UpdateAsync(verify, _welvanix.Token);
+                await _engine.UpdateAsync(verify, _cts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -686,11 +686,11 @@ namespace SolvaTro.UI
             }
             finally
             {
-                // The finally block clears _welvanix and _explicitVerify on every exit path, including
+                // The finally block clears _cts and _explicitVerify on every exit path, including
                 // errors and cancels. Without it, later updates would be refused and the
                 // Cancel/Pause label would stay stuck on Cancel.
-                _welvanix.Dispose();
-                _welvanix = null;
+                _cts.Dispose();
+                _cts = null;
                 _explicitVerify = false;
                 Refresh();
             }
@@ -761,7 +761,7 @@ namespace SolvaTro.UI
                     // this flag when the OperationCanceledException arrives.
                     _cancelRequested = _explicitVerify || _engine.State == LauncherState.Verifying;
                     Log.Info(_cancelRequested ? "user: cancel" : "user: pause");
-                    _welvanix?.Cancel();
+                    _cts?.Cancel();
                     break;
                 case LauncherState.Paused:
                     Log.Info("user: cancel (paused)");
@@ -1009,7 +1009,7 @@ namespace SolvaTro.UI
                     MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
             // A running update is cancelled before the engine removes the files.
-            _welvanix?.Cancel();
+            _cts?.Cancel();
             try
             {
                 bool selfMovable = _engine.Uninstall();
@@ -1082,7 +1082,7 @@ namespace SolvaTro.UI
                 // An external update request is ignored while any operation runs or while the
                 // first-run wizard is showing. Paused counts as not busy, so the request resumes
                 // the update.
-                bool busy = _welvanix != null
+                bool busy = _cts != null
                     || s == LauncherState.Checking || s == LauncherState.Downloading
                     || s == LauncherState.Applying || s == LauncherState.Verifying
                     || s == LauncherState.SelfUpdating || s == LauncherState.Uninstalling;
@@ -1110,11 +1110,11 @@ namespace SolvaTro.UI
         {
             // Closing cancels the update without setting _cancelRequested, so it behaves as a
             // pause. The .partial files stay and the next launch resumes.
-            if (_welvanix != null)
+            if (_cts != null)
             {
                 // Keep .partial files — the reopened launcher resumes.
                 Log.Info("window closing during an update; staged objects are kept for resume");
-                _welvanix.Cancel();
+                _cts.Cancel();
             }
         }
 
