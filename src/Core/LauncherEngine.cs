@@ -252,7 +252,7 @@ namespace SolvaTro.Core
             return State;
         }
 
-        // ---- 2. fetch + verify the channel ----
+        // ---- fetch + verify the channel ----
 
         private async Task<ChannelInfo> FetchChannelAsync(CancellationToken ct)
         {
@@ -273,25 +273,25 @@ namespace SolvaTro.Core
                 .ConfigureAwait(false);
             // Opened a second time because acceptBody only reports success or a message. This is
             // the payload all later checks read.
-            byte[] envelope = ChannelSignature.Open(signed, _keys);
-            if (envelope.Length > MaxChannelBytes)
+            byte[] payload = ChannelSignature.Open(signed, _keys);
+            if (payload.Length > MaxChannelBytes)
                 throw new LauncherException(ErrorCode.ChannelInvalid, "err_channel_invalid",
-                    "signed channel payload too large: " + envelope.Length);
+                    "signed channel payload too large: " + payload.Length);
             // The payload carries the schema tag; the launcher block is extracted HERE, before
             // the schema gate, so an outdated client can still update itself.
-            var receivedSchema = Json.ParseObject(envelope).GetLongOrNull("schema") ?? -1;
+            var receivedSchema = Json.ParseObject(payload).GetLongOrNull("schema") ?? -1;
             // A missing schema reads as -1 and is parsed as schema 1. Only a schema above 1 takes
             // the outdated path.
-            if (receivedSchema > 1)
+            if (receivedSchema > ChannelInfo.SupportedSchema)
             {
                 // This runs before the throw so SelfUpdateNeed can still offer the signed launcher
                 // binary for a channel this client cannot parse.
-                FutureLauncher = ChannelInfo.TryParseLauncherBlock(Json.ParseObject(envelope));
+                FutureLauncher = ChannelInfo.TryParseLauncherBlock(Json.ParseObject(payload));
                 throw new LauncherException(ErrorCode.LauncherOutdated, "err_launcher_outdated",
                     "channel schema " + receivedSchema + " is newer than this launcher understands ("
-                    + 1 + ")");
+                    + ChannelInfo.SupportedSchema + ")");
             }
-            var ch = ChannelInfo.Parse(envelope);
+            var ch = ChannelInfo.Parse(payload);
             // A mismatch is only logged. The requested name still decides what is fetched and
             // recorded.
             if (!string.Equals(ch.Channel, ChannelName, StringComparison.Ordinal))
@@ -356,7 +356,7 @@ namespace SolvaTro.Core
                 p => Progress?.Invoke(p)).ConfigureAwait(false);
         }
 
-        // ---- 3-8. plan, download, verify, stage, apply ----
+        // ---- plan, download, verify, stage, apply ----
 
         /// <summary>Download the channel's manifest and check it against the channel's hash.</summary>
         private async Task<(Manifest, string)> FetchManifestAsync(CancellationToken ct)
