@@ -29,11 +29,11 @@ namespace SolvaTro {
             Check("tag WOF 0x80000017 is not a link", !PathSafety.IsLinkReparseTag(0x80000017));
             Check("tag dedup 0x80000013 is not a link", !PathSafety.IsLinkReparseTag(0x80000013));
 
-            Check("MAX_REL_PATH = 160", true);
-            Check("MAX_GAME_DIR = 98", true);
+            Check("MAX_REL_PATH = 160", PathSafety.MaxRelPath == 160);
+            Check("MAX_GAME_DIR = 98", Installer.MaxGameDir == 98);
             Check("game dir of 98 chars passes the length rule", Installer.CheckGameDirRules("C:\\" + new string('g', 95), @"C:\Launcher-root-test") == null);
             Check("game dir of 99 chars is refused", Installer.CheckGameDirRules("C:\\" + new string('g', 96), @"C:\Launcher-root-test")?.Code == ErrorCode.InvalidGameDir);
-            Check("98-char game dir + 160-char path fits MAX_PATH", PathSafety.ResolveUnder("C:\\" + new string('g', 95), "a/" + new string('b', 158)).Length == 259);
+            Check("98-char game dir + 160-char path fits MAX_PATH", PathSafety.ResolveUnder("C:\\" + new string('g', 95), "a/" + new string('b', 158)).Length == PathSafety.MaxFullPath);
             Check("mirror https://pelleno.online allowed", ChannelInfo.IsAllowedChannelMirror("https://pelleno.online/static/welvanix-win/"));
             Check("mirror https://eu.pelleno.online allowed", ChannelInfo.IsAllowedChannelMirror("https://eu.pelleno.online/static/welvanix-win/"));
             Check("mirror http://pelleno.online refused", !ChannelInfo.IsAllowedChannelMirror("http://pelleno.online/static/welvanix-win/"));
