@@ -170,9 +170,9 @@ namespace SolvaTro {
             if (MessageBox.Show(L.S("confirm_uninstall"), L.S("confirm_uninstall_title"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return 0;
             using (LauncherEngine engine = new LauncherEngine(args.Options, paths, settings)) {
                 try {
-                    bool complete = engine.Uninstall();
+                    bool deleteOwnExe = engine.Uninstall();
                     MessageBox.Show(L.S("uninstall_done"), "Counter Tactical Strike", MessageBoxButton.OK, MessageBoxImage.Information);
-                    if (complete) Installer.ScheduleSelfDelete(AppInfo.CurrentExePath, paths.InstallRoot);
+                    if (deleteOwnExe) Installer.ScheduleSelfDelete(AppInfo.CurrentExePath, paths.InstallRoot);
                     return 0;
                 } catch (Exception e) {
                     LauncherException le = LauncherException.From(e);

@@ -1012,12 +1012,12 @@ namespace SolvaTro.UI
             _cts?.Cancel();
             try
             {
-                bool selfMovable = _engine.Uninstall();
+                bool deleteOwnExe = _engine.Uninstall();
                 MessageBox.Show(Owner ?? Application.Current.MainWindow, L.S("uninstall_done"),
                     "Counter Tactical Strike", MessageBoxButton.OK, MessageBoxImage.Information);
                 // Self-delete is scheduled only when the engine reports that the launcher can
                 // remove itself. Shutdown follows in either case.
-                if (selfMovable)
+                if (deleteOwnExe)
                     Installer.ScheduleSelfDelete(AppInfo.CurrentExePath, _paths.InstallRoot);
                 Application.Current.Shutdown();
             }
